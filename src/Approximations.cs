@@ -31,7 +31,7 @@ namespace SpecialFunctions
 					terms[i] = value[i].Clone();
 				}
 			}
-			BaseEntry ptr = Computation.Preprocessing(Entry.Create(terms), store);
+			Entry ptr = Computation.Preprocessing(Entry.Create(terms), store);
 			return SMath.Math.Numeric.Expression.Calculate(ptr, (ActionContext)store, EmptyOptions);
 		}
 
