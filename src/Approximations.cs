@@ -434,7 +434,7 @@ namespace SpecialFunctions
 			}
 			double accuracy = Math.Pow(10, -sessionProfile.DecimalPlaces);
 
-			for (int i = 0; i < count; i++)
+			for (int i = 0; i <= Math.Round(count); i++)
 			{
 				try
 				{

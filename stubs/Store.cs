@@ -255,10 +255,10 @@ namespace SMath.Manager
 
 		public Errors Error { get; }
 
-		/// <summary>The enum name as a sentence: NumberRequired reads "Number required."</summary>
+		/// <summary>The enum name as a sentence: Expected0orPositiveNumber reads "Expected 0 or positive number."</summary>
 		protected static string Describe(Errors error)
 		{
-			string words = Regex.Replace(error.ToString(), "(?<=[a-z0-9])(?=[A-Z])", " ");
+			string words = Regex.Replace(error.ToString(), "(?<=[a-z])(?=[A-Z0-9])|(?<=[0-9])(?=[a-zA-Z])", " ");
 			return words[0] + words.Substring(1).ToLowerInvariant() + ".";
 		}
 

@@ -22,7 +22,7 @@ namespace Worksheet
 		{
 			SessionProfile sessionProfile = new SessionProfile();
 			Store store = new Store(sessionProfile);
-			IPlugin[] plugins = { new SpecialFunctionsFast() };
+			IPlugin[] plugins = { new SpecialFunctionsFast(), new ApproximationsFast() };
 			foreach (IPlugin plugin in plugins)
 			{
 				plugin.Initialize();
