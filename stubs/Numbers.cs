@@ -151,7 +151,7 @@ namespace SMath.Math.Numeric
 			int exponent = Value == 0 ? 0 : (int)System.Math.Floor(System.Math.Log10(System.Math.Abs(Value)));
 			bool exponential = System.Math.Abs(exponent) >= exponentialThreshold;
 			double mantissa = exponential ? Value / System.Math.Pow(10, exponent) : Value;
-			decimal scale = (decimal)System.Math.Pow(10, digits);
+			decimal scale = trim ? (decimal)System.Math.Pow(10, digits) : 1;
 			mantissa = trim ? (double)(decimal.Truncate((decimal)mantissa * scale) / scale) : System.Math.Round(mantissa, System.Math.Min(digits, 15), rounding);
 			string text = mantissa.ToString(trailingZeros ? "F" + digits : "0." + new string('#', digits), CultureInfo.InvariantCulture);
 			return WithUnits(exponential ? text + "E" + exponent : text);

@@ -17,7 +17,7 @@ namespace SMath.Manager
 
 	public class Language
 	{
-		public string Abbr { get; set; } = "ENG";
+		public string Abbr { get; } = "ENG";
 
 		/// <summary>The host's descriptions of its functions; the stand-in has none to give.</summary>
 		public string[] StringsFunctionsDescription { get; } = Enumerable.Repeat(string.Empty, 130).ToArray();

@@ -59,7 +59,7 @@ namespace SMath.Math.Symbolic
 
 		public override bool Equals(object other) => other is MItem item && MathEqual(item);
 
-		public override int GetHashCode() => Text.GetHashCode();
+		public override int GetHashCode() => Value?.GetHashCode() ?? Text.GetHashCode();
 
 		public static MItem FromEntry(Entry entry) =>
 			new MItem(Array.ConvertAll(entry.Items, FromEntry), entry.Text, entry.Type == TermType.Operand && MathMethods.IsNumber(entry.Text) ? double.Parse(entry.Text, CultureInfo.InvariantCulture) : (double?)null, entry.Type, false, false);
