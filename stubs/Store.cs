@@ -244,16 +244,13 @@ namespace SMath.Manager
 
 	public class GeneralException : Exception
 	{
-		public GeneralException(Errors error) : this(error, Describe(error))
+		public GeneralException(Errors error) : this(Describe(error))
 		{
 		}
 
-		protected GeneralException(Errors error, string message) : base(message)
+		protected GeneralException(string message) : base(message)
 		{
-			Error = error;
 		}
-
-		public Errors Error { get; }
 
 		/// <summary>The enum name as a sentence: Expected0orPositiveNumber reads "Expected 0 or positive number."</summary>
 		protected static string Describe(Errors error)
@@ -271,21 +268,21 @@ namespace SMath.Manager
 		{
 		}
 
-		public MathException(Errors error, Entry entry) : base(error, Describe(error) + " (" + entry + ")")
+		public MathException(Errors error, Entry entry) : base(Describe(error) + " (" + entry + ")")
 		{
 		}
 	}
 
 	public class NotDefinedException : GeneralException
 	{
-		public NotDefinedException(MItem item) : base(Errors.ComputingIsNotPossible, item.ToEntry() + " is not defined.")
+		public NotDefinedException(MItem item) : base(item.ToEntry() + " is not defined.")
 		{
 		}
 	}
 
 	public class EmptyPlaceholderException : GeneralException
 	{
-		public EmptyPlaceholderException(TermType type) : base(Errors.SyntaxError, "An empty placeholder (" + type + ") must be filled.")
+		public EmptyPlaceholderException(TermType type) : base("An empty placeholder (" + type + ") must be filled.")
 		{
 		}
 	}

@@ -46,8 +46,6 @@ namespace SMath.Manager
 		public int ArgsCount { get; set; }
 
 		public Term Clone() => new Term(this);
-
-		public override string ToString() => Text;
 	}
 
 	public static class Functions
