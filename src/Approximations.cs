@@ -163,67 +163,73 @@ namespace SpecialFunctions
 			for (int i = 0; i < variablesAnalysis.Count; i++) // add variables in store
 			{
 				// The unknowns are registered as terminators so that symbolic calculation keeps
-				// them as symbols. They are removed again at the end, by the count taken before.
+				// them as symbols. They are removed again in finally, by the count taken before,
+				// even when the calculation throws.
 				store.AddTerminator(new Term(variablesAnalysis[i], TermType.Operand, 0));
 			}
 
-			// Converts terms into a symbolic entry
-			args[0] = Computation.SymbolicCalculation(args[0], ref store);
-			if (args[0][args[0].Length - 1].Text == Functions.Mat)
+			try
 			{
-				if (Convert.ToInt32(args[0][args[0].Length - 2].Text) != 1) throw new GeneralException(Errors.InvalidEquation);
-				if (Convert.ToInt32(args[0][args[0].Length - 3].Text) != numberOfEq) throw new GeneralException(Errors.InvalidEquation);
-				terms = SMath.Manager.Expression.Split(args[0], args[0].Length - 1);
-			}
-			else
-			{
-				terms = new Term[][] { args[0] };
-			}
-
-			// change "=" on "-"
-			for (int i = terms.Length - 1; i >= 0; i--)
-			{
-				for (int k = terms[i].Length - 1; k >= 0; k--)
+				// Converts terms into a symbolic entry
+				args[0] = Computation.SymbolicCalculation(args[0], ref store);
+				if (args[0][args[0].Length - 1].Text == Functions.Mat)
 				{
-					if (terms[i][k].Type == TermType.Operation)
+					if (Convert.ToInt32(args[0][args[0].Length - 2].Text) != 1) throw new GeneralException(Errors.InvalidEquation);
+					if (Convert.ToInt32(args[0][args[0].Length - 3].Text) != numberOfEq) throw new GeneralException(Errors.InvalidEquation);
+					terms = SMath.Manager.Expression.Split(args[0], args[0].Length - 1);
+				}
+				else
+				{
+					terms = new Term[][] { args[0] };
+				}
+
+				// change "=" on "-"
+				for (int i = terms.Length - 1; i >= 0; i--)
+				{
+					for (int k = terms[i].Length - 1; k >= 0; k--)
 					{
-						string text = terms[i][k].Text;
-						if (text == "≡")
+						if (terms[i][k].Type == TermType.Operation)
 						{
-							terms[i][k] = new Term("-", TermType.Operation, 2);
-							// Only the rightmost relation in each equation is replaced, turning
-							// lhs=rhs into lhs-rhs.
-							break;
+							string text = terms[i][k].Text;
+							if (text == "≡")
+							{
+								terms[i][k] = new Term("-", TermType.Operation, 2);
+								// Only the rightmost relation in each equation is replaced, turning
+								// lhs=rhs into lhs-rhs.
+								break;
+							}
+							if (text == "<" || text == ">" || text == "≤" || text == "≥" || text == "≠")
+								throw new GeneralException(Errors.ExpectedEquation);
 						}
-						if (text == "<" || text == ">" || text == "≤" || text == "≥" || text == "≠")
-							throw new GeneralException(Errors.ExpectedEquation);
 					}
 				}
-			}
 
-			// compute a Jacobian matrix
-			variables = new MItem[numberOfEq]; // variables
-			MItem[] prototypes = new MItem[numberOfEq + 2]; // равенства expressions
-			// The two extra slots hold the row count and the column count 1 that MMatrix expects
-			// after the elements.
-			prototypes[numberOfEq] = numberOfEq;
-			prototypes[numberOfEq + 1] = (MItem)1.0;
-			MMatrix matrix = new MMatrix(false, false, numberOfEq, numberOfEq);
-			for (int i = numberOfEq - 1; i >= 0; i--) // collect expressions
-			{
-				prototypes[i] = Converter.ToMItem(terms[i]);
-				variables[i] = Converter.ToMItem(terms2[i]);
-			}
-			for (int j2 = 0; j2 < numberOfEq; j2++)
-				for (int j1 = 0; j1 < numberOfEq; j1++)
+				// compute a Jacobian matrix
+				variables = new MItem[numberOfEq]; // variables
+				MItem[] prototypes = new MItem[numberOfEq + 2]; // равенства expressions
+				// The two extra slots hold the row count and the column count 1 that MMatrix expects
+				// after the elements.
+				prototypes[numberOfEq] = numberOfEq;
+				prototypes[numberOfEq + 1] = (MItem)1.0;
+				MMatrix matrix = new MMatrix(false, false, numberOfEq, numberOfEq);
+				for (int i = numberOfEq - 1; i >= 0; i--) // collect expressions
 				{
-					matrix[j2, j1] = SMath.Math.Symbolic.Expression.DifferentiateEx(new MItem(prototypes[j2]), variables[j1], (ActionContext)store);
+					prototypes[i] = Converter.ToMItem(terms[i]);
+					variables[i] = Converter.ToMItem(terms2[i]);
 				}
+				for (int j2 = 0; j2 < numberOfEq; j2++)
+					for (int j1 = 0; j1 < numberOfEq; j1++)
+					{
+						matrix[j2, j1] = SMath.Math.Symbolic.Expression.DifferentiateEx(new MItem(prototypes[j2]), variables[j1], (ActionContext)store);
+					}
 
-			store.RemoveRange(count, store.Count - count);
-
-			equations = new MMatrix(prototypes, false, false);
-			return matrix;
+				equations = new MMatrix(prototypes, false, false);
+				return matrix;
+			}
+			finally
+			{
+				store.RemoveRange(count, store.Count - count);
+			}
 		}
 
 		#endregion
