@@ -228,15 +228,15 @@ namespace SpecialFunctions
 			}
 			if (value.Text == "|")
 			{
-				OptimizationType optimization2 = context.Optimization;
+				OptimizationType optimization = context.Optimization;
 				try
 				{
 					context.Optimization = OptimizationType.NumericCalculation;
 					// This is the same as the and-operator, but it stops at the first non-zero
 					// operand.
-					foreach (Entry item2 in value.Items)
+					foreach (Entry item in value.Items)
 					{
-						if (Computation.NumericCalculation(item2, context) != 0.0)
+						if (Computation.NumericCalculation(item, context) != 0.0)
 						{
 							result = new Entry("1");
 							return true;
@@ -251,7 +251,7 @@ namespace SpecialFunctions
 				}
 				finally
 				{
-					context.Optimization = optimization2;
+					context.Optimization = optimization;
 				}
 			}
 			return false;
@@ -375,53 +375,53 @@ namespace SpecialFunctions
 					entry = Computation.Preprocessing(value.Items[0], context);
 					if (entry != null && entry.Items.Length != 0)
 					{
-						int num = 0;
-						int num2 = 0;
+						int rows = 0;
+						int cols = 0;
 						List<Entry> list = new List<Entry>();
 						Entry[] items = entry.Items;
-						foreach (Entry entry2 in items)
+						foreach (Entry operand in items)
 						{
 							Entry item;
 							// Matrices and systems carry their rows and cols as the last two
 							// items, hence the Length > 2 test. Operands and matrices pass through
 							// unchanged. Nested calls are vectorized recursively, except indexing,
 							// which is resolved directly.
-							bool isMatrix = entry2.Type == TermType.Function && (entry2.Text == Functions.Mat || entry2.Text == Functions.Sys) && entry2.Items.Length > 2;
-							if (!isMatrix && (entry2.Type == TermType.Operator || entry2.Type == TermType.Function))
+							bool isMatrix = operand.Type == TermType.Function && (operand.Text == Functions.Mat || operand.Text == Functions.Sys) && operand.Items.Length > 2;
+							if (!isMatrix && (operand.Type == TermType.Operator || operand.Type == TermType.Function))
 							{
-								if (entry2.Text == Functions.El && entry2.Type == TermType.Function && entry2.ArgsCount > 2)
+								if (operand.Text == Functions.El && operand.Type == TermType.Function && operand.ArgsCount > 2)
 								{
-									Elements.TryGetElementByIndex(entry2, context, out item);
+									Elements.TryGetElementByIndex(operand, context, out item);
 								}
 								else
 								{
-									item = Computation.Preprocessing(new Entry(value.Text, value.Type, entry2), context);
+									item = Computation.Preprocessing(new Entry(value.Text, value.Type, operand), context);
 								}
 							}
 							else
 							{
-								item = entry2;
+								item = operand;
 							}
 							if (item.Type == TermType.Function && (item.Text == Functions.Mat || item.Text == Functions.Sys) && item.Items.Length > 2)
 							{
 								// Every matrix operand must share the same rows and the same cols.
 								// Dimensions of 0 do not set the shape. Scalars are broadcast to
 								// every cell.
-								int num3 = Convert.ToInt32(item.Items[item.Items.Length - 2].Text);
-								int num4 = Convert.ToInt32(item.Items[item.Items.Length - 1].Text);
-								if (num == 0 && num3 > 0)
+								int itemRows = Convert.ToInt32(item.Items[item.Items.Length - 2].Text);
+								int itemCols = Convert.ToInt32(item.Items[item.Items.Length - 1].Text);
+								if (rows == 0 && itemRows > 0)
 								{
-									num = num3;
+									rows = itemRows;
 								}
-								else if (num > 0 && num != num3)
+								else if (rows > 0 && rows != itemRows)
 								{
 									throw new GeneralException(Errors.RowsColsMustBeSame);
 								}
-								if (num2 == 0 && num4 > 0)
+								if (cols == 0 && itemCols > 0)
 								{
-									num2 = num4;
+									cols = itemCols;
 								}
-								else if (num2 > 0 && num2 != num4)
+								else if (cols > 0 && cols != itemCols)
 								{
 									throw new GeneralException(Errors.RowsColsMustBeSame);
 								}
@@ -432,28 +432,28 @@ namespace SpecialFunctions
 						// preprocessed. Otherwise each cell gets the outer function or operator
 						// applied to that cell's element of every matrix operand and the broadcast
 						// scalars.
-						if (num * num2 > 0)
+						if (rows * cols > 0)
 						{
-							Entry[] array = new Entry[num * num2 + 2];
-							result = new Entry(Functions.Mat, TermType.Function, array);
-							array[array.Length - 2] = new Entry(num.ToString());
-							array[array.Length - 1] = new Entry(num2.ToString());
-							for (int j = 0; j < array.Length - 2; j++)
+							Entry[] cells = new Entry[rows * cols + 2];
+							result = new Entry(Functions.Mat, TermType.Function, cells);
+							cells[cells.Length - 2] = new Entry(rows.ToString());
+							cells[cells.Length - 1] = new Entry(cols.ToString());
+							for (int j = 0; j < cells.Length - 2; j++)
 							{
-								Entry[] array2 = new Entry[entry.ArgsCount];
-								array[j] = new Entry(entry.Text, entry.Type, array2);
+								Entry[] cellItems = new Entry[entry.ArgsCount];
+								cells[j] = new Entry(entry.Text, entry.Type, cellItems);
 								for (int k = 0; k < list.Count; k++)
 								{
-									Entry entry3 = list[k];
-									if (entry3.Type == TermType.Function && (entry3.Text == Functions.Mat || entry3.Text == Functions.Sys) && entry3.Items.Length > 2)
+									Entry operand = list[k];
+									if (operand.Type == TermType.Function && (operand.Text == Functions.Mat || operand.Text == Functions.Sys) && operand.Items.Length > 2)
 									{
 										// Cell j takes item j of each matrix, so all operands are
 										// read in the same element order.
-										array2[k] = entry3.Items[j];
+										cellItems[k] = operand.Items[j];
 									}
 									else
 									{
-										array2[k] = entry3;
+										cellItems[k] = operand;
 									}
 								}
 							}
@@ -474,26 +474,25 @@ namespace SpecialFunctions
 				}
 				// Each cell or argument is evaluated once more after the vectorization flag has
 				// been restored.
-				Entry result2 = new Entry(result.Text, result.Type, new Entry[result.Items.Length]);
+				Entry evaluated = new Entry(result.Text, result.Type, new Entry[result.Items.Length]);
 				for (int l = 0; l < result.Items.Length; l++)
 				{
-					result2.Items[l] = Computation.Preprocessing(result.Items[l], context);
+					evaluated.Items[l] = Computation.Preprocessing(result.Items[l], context);
 				}
-				result = result2;
+				result = evaluated;
 				return true;
 			}
 			if (value.Text == Functions.Length && value.ArgsCount == 1)
 			{
 				try
 				{
-					Entry entry4 = Computation.Preprocessing(value.Items[0], context);
-					_ = entry4.Items.Length;
-					if (entry4.Type == TermType.Function && entry4.Text == Functions.Mat && entry4.ArgsCount >= 3)
+					Entry matrix = Computation.Preprocessing(value.Items[0], context);
+					if (matrix.Type == TermType.Function && matrix.Text == Functions.Mat && matrix.ArgsCount >= 3)
 					{
 						// Length is rows times cols read from the last two items. For a 2x3 matrix
 						// it is 6. Anything that is not a mat falls through and returns false, so
 						// other handlers may take it.
-						result = new Entry(Convert.ToString(Convert.ToInt32(entry4.Items[entry4.Items.Length - 1].Text) * Convert.ToInt32(entry4.Items[entry4.Items.Length - 2].Text)));
+						result = new Entry(Convert.ToString(Convert.ToInt32(matrix.Items[matrix.Items.Length - 1].Text) * Convert.ToInt32(matrix.Items[matrix.Items.Length - 2].Text)));
 						return true;
 					}
 				}
@@ -505,10 +504,10 @@ namespace SpecialFunctions
 			{
 				try
 				{
-					Entry entry5 = Computation.Preprocessing(value.Items[0], context);
-					if (entry5.Type == TermType.Function && entry5.Text == Functions.Mat && entry5.ArgsCount >= 3)
+					Entry matrix = Computation.Preprocessing(value.Items[0], context);
+					if (matrix.Type == TermType.Function && matrix.Text == Functions.Mat && matrix.ArgsCount >= 3)
 					{
-						result = entry5.Items[entry5.Items.Length - 2];
+						result = matrix.Items[matrix.Items.Length - 2];
 						return true;
 					}
 				}
@@ -520,10 +519,10 @@ namespace SpecialFunctions
 			{
 				try
 				{
-					Entry entry6 = Computation.Preprocessing(value.Items[0], context);
-					if (entry6.Type == TermType.Function && entry6.Text == Functions.Mat && entry6.ArgsCount >= 3)
+					Entry matrix = Computation.Preprocessing(value.Items[0], context);
+					if (matrix.Type == TermType.Function && matrix.Text == Functions.Mat && matrix.ArgsCount >= 3)
 					{
-						result = entry6.Items[entry6.Items.Length - 1];
+						result = matrix.Items[matrix.Items.Length - 1];
 						return true;
 					}
 				}
@@ -535,29 +534,29 @@ namespace SpecialFunctions
 			{
 				try
 				{
-					Entry entry7 = Computation.Preprocessing(value.Items[0], context);
-					if (entry7.Type == TermType.Function && entry7.Text == Functions.Mat && entry7.ArgsCount >= 3)
+					Entry matrix = Computation.Preprocessing(value.Items[0], context);
+					if (matrix.Type == TermType.Function && matrix.Text == Functions.Mat && matrix.ArgsCount >= 3)
 					{
 						// The row index is 1-based, and out-of-range indices raise an error.
 						// Elements are stored row by row, so row r (0-based) of a matrix with c
 						// cols is items r*c .. r*c + c - 1. For a 2x3 matrix, row 2 is items 3, 4
 						// and 5.
-						int num5 = Computation.NumericCalculation(value.Items[1], context).ToInt32() - 1;
-						int num6 = Convert.ToInt32(entry7.Items[entry7.Items.Length - 2].Text);
-						int num7 = Convert.ToInt32(entry7.Items[entry7.Items.Length - 1].Text);
-						if (num6 <= num5 || num5 < 0)
+						int row = Computation.NumericCalculation(value.Items[1], context).ToInt32() - 1;
+						int rows = Convert.ToInt32(matrix.Items[matrix.Items.Length - 2].Text);
+						int cols = Convert.ToInt32(matrix.Items[matrix.Items.Length - 1].Text);
+						if (rows <= row || row < 0)
 						{
 							throw new GeneralException(Errors.NumberRequired);
 						}
-						Entry[] array3 = new Entry[num7 + 2];
-						Entry entry8 = new Entry(Functions.Mat, TermType.Function, array3);
-						array3[array3.Length - 2] = new Entry("1");
-						array3[array3.Length - 1] = new Entry(num7.ToString());
-						for (int m = 0; m < num7; m++)
+						Entry[] items = new Entry[cols + 2];
+						Entry rowMatrix = new Entry(Functions.Mat, TermType.Function, items);
+						items[items.Length - 2] = new Entry("1");
+						items[items.Length - 1] = new Entry(cols.ToString());
+						for (int m = 0; m < cols; m++)
 						{
-							array3[m] = entry7.Items[m + num5 * num7];
+							items[m] = matrix.Items[m + row * cols];
 						}
-						result = entry8;
+						result = rowMatrix;
 						return true;
 					}
 				}
@@ -569,27 +568,27 @@ namespace SpecialFunctions
 			{
 				try
 				{
-					Entry entry9 = Computation.Preprocessing(value.Items[0], context);
-					if (entry9.Type == TermType.Function && entry9.Text == Functions.Mat && entry9.ArgsCount >= 3)
+					Entry matrix = Computation.Preprocessing(value.Items[0], context);
+					if (matrix.Type == TermType.Function && matrix.Text == Functions.Mat && matrix.ArgsCount >= 3)
 					{
 						// The column index is 1-based. Column k (0-based) is items k, k + cols, k
 						// + 2*cols and so on. For a 2x3 matrix, column 2 is items 1 and 4.
-						int num8 = Computation.NumericCalculation(value.Items[1], context).ToInt32() - 1;
-						int num9 = Convert.ToInt32(entry9.Items[entry9.Items.Length - 2].Text);
-						int num10 = Convert.ToInt32(entry9.Items[entry9.Items.Length - 1].Text);
-						if (num10 <= num8 || num8 < 0)
+						int col = Computation.NumericCalculation(value.Items[1], context).ToInt32() - 1;
+						int rows = Convert.ToInt32(matrix.Items[matrix.Items.Length - 2].Text);
+						int cols = Convert.ToInt32(matrix.Items[matrix.Items.Length - 1].Text);
+						if (cols <= col || col < 0)
 						{
 							throw new GeneralException(Errors.NumberRequired);
 						}
-						Entry[] array4 = new Entry[num9 + 2];
-						Entry entry10 = new Entry(Functions.Mat, TermType.Function, array4);
-						array4[array4.Length - 2] = new Entry(num9.ToString());
-						array4[array4.Length - 1] = new Entry("1");
-						for (int n = 0; n < num9; n++)
+						Entry[] items = new Entry[rows + 2];
+						Entry colMatrix = new Entry(Functions.Mat, TermType.Function, items);
+						items[items.Length - 2] = new Entry(rows.ToString());
+						items[items.Length - 1] = new Entry("1");
+						for (int n = 0; n < rows; n++)
 						{
-							array4[n] = entry9.Items[num8 + n * num10];
+							items[n] = matrix.Items[col + n * cols];
 						}
-						result = entry10;
+						result = colMatrix;
 						return true;
 					}
 				}
@@ -603,8 +602,8 @@ namespace SpecialFunctions
 				{
 					try
 					{
-						Entry entry11 = Computation.Preprocessing(value.Items[0], context);
-						result = SMath.Math.Symbolic.Expression.SimplifyEx(new Entry(value.Text, value.Type, entry11), context).ToEntry();
+						Entry argument = Computation.Preprocessing(value.Items[0], context);
+						result = SMath.Math.Symbolic.Expression.SimplifyEx(new Entry(value.Text, value.Type, argument), context).ToEntry();
 						return true;
 					}
 					catch
@@ -614,7 +613,7 @@ namespace SpecialFunctions
 				}
 				if (value.Text == Functions.Range && value.ArgsCount == 2)
 				{
-					OptimizationType optimization2 = context.Optimization;
+					OptimizationType optimization = context.Optimization;
 					try
 					{
 						context.Optimization = OptimizationType.NumericCalculation;
@@ -623,12 +622,12 @@ namespace SpecialFunctions
 					}
 					finally
 					{
-						context.Optimization = optimization2;
+						context.Optimization = optimization;
 					}
 				}
 				if (value.Text == Functions.Range && value.ArgsCount == 3)
 				{
-					OptimizationType optimization3 = context.Optimization;
+					OptimizationType optimization = context.Optimization;
 					try
 					{
 						context.Optimization = OptimizationType.NumericCalculation;
@@ -637,7 +636,7 @@ namespace SpecialFunctions
 					}
 					finally
 					{
-						context.Optimization = optimization3;
+						context.Optimization = optimization;
 					}
 				}
 				if (value.Text == Functions.Sum && value.ArgsCount == 1)
@@ -675,45 +674,45 @@ namespace SpecialFunctions
 					// A negative argument selects the generator version formatted with -n fields.
 					// Zero or a positive value formats the application version with that many
 					// fields.
-					int iLocalizationIndex = (int)Computation.NumericCalculation(value.Items[0], context).obj.ToDouble();
-					if (iLocalizationIndex < 0)
+					int fields = (int)Computation.NumericCalculation(value.Items[0], context).obj.ToDouble();
+					if (fields < 0)
 					{
-						result = new Entry(string.Format("{0}{1}{0}", "\"", context.GeneratorVersion.ToString(-iLocalizationIndex)));
+						result = new Entry(string.Format("{0}{1}{0}", "\"", context.GeneratorVersion.ToString(-fields)));
 					}
 					else
 					{
-						result = new Entry(string.Format("{0}{1}{0}", "\"", GlobalProfile.Info.Version.ToString(iLocalizationIndex)));
+						result = new Entry(string.Format("{0}{1}{0}", "\"", GlobalProfile.Info.Version.ToString(fields)));
 					}
 					return true;
 				}
 				if (value.Text == Functions.Eval && value.ArgsCount == 1)
 				{
-					OptimizationType optimization4 = context.Optimization;
+					OptimizationType optimization = context.Optimization;
 					bool isDefProcessing = context.IsDefProcessing;
-					Entry value2;
+					Entry argument;
 					try
 					{
 						// The argument is preprocessed numerically with definition processing off,
 						// and both flags are restored afterwards.
 						context.Optimization = OptimizationType.NumericCalculation;
 						context.IsDefProcessing = false;
-						value2 = Computation.Preprocessing(value.Items[0], context);
+						argument = Computation.Preprocessing(value.Items[0], context);
 					}
 					finally
 					{
-						context.Optimization = optimization4;
+						context.Optimization = optimization;
 						context.IsDefProcessing = isDefProcessing;
 					}
 					try
 					{
 						// The result is formatted with 15 digits and a 15-digit exponential
 						// threshold, rounding half to even.
-						TNumber tNumber = SMath.Math.Numeric.Expression.Calculate(value2, context, Approximations.EmptyOptions);
+						TNumber tNumber = SMath.Math.Numeric.Expression.Calculate(argument, context, Approximations.EmptyOptions);
 						result = Entry.Create(tNumber.obj.ToTerms(15, 15, context.FractionsTypeNumeric, false, false, MidpointRounding.ToEven));
 					}
 					catch (NotDefinedException)
 					{
-						result = new Entry(value.Text, value.Type, value2);
+						result = new Entry(value.Text, value.Type, argument);
 					}
 					return true;
 				}
@@ -721,8 +720,8 @@ namespace SpecialFunctions
 				{
 					if (value.ArgsCount == 1 || value.ArgsCount == 2)
 					{
-						bool flag = true;
-						Entry entry12 = value.Items[0];
+						bool symbolic = true;
+						Entry argument = value.Items[0];
 						if (value.ArgsCount == 2)
 						{
 							// The format is "nD" or "ND" with an optional "eT" and an optional
@@ -730,31 +729,31 @@ namespace SpecialFunctions
 							// beyond 6, and trailing zeros kept. Without "e" the session threshold
 							// is used.
 							Match match = Regex.Match(value.Items[1].Text, "\"(?<ds>[nN])(?<dsn>[0-9]+)((?<et>[e])(?<etn>[0-9]+))?(?<tz>[z])?\"");
-							flag = !match.Success;
-							if (!flag)
+							symbolic = !match.Success;
+							if (!symbolic)
 							{
 								int digitsCount = int.Parse(match.Groups["dsn"]?.Value);
 								bool trim = match.Groups["ds"]?.Value == "N";
 								int exponentialThreshold = ((match.Groups["et"]?.Value == "e") ? int.Parse(match.Groups["etn"]?.Value) : context.SessionProfile.ExponentialThreshold);
 								bool trailingZeros = match.Groups["tz"]?.Value == "z";
-								entry12 = Entry.Create(Computation.NumericCalculation(entry12, context).obj.ToTerms(digitsCount, exponentialThreshold, context.FractionsTypeNumeric, trailingZeros, trim, context.SessionProfile.RoundingMode));
+								argument = Entry.Create(Computation.NumericCalculation(argument, context).obj.ToTerms(digitsCount, exponentialThreshold, context.FractionsTypeNumeric, trailingZeros, trim, context.SessionProfile.RoundingMode));
 							}
 						}
 						// Without a matching format, the value is evaluated symbolically and
 						// printed as-is.
-						if (flag)
+						if (symbolic)
 						{
-							entry12 = Computation.SymbolicCalculation(entry12, context).ToEntry();
+							argument = Computation.SymbolicCalculation(argument, context).ToEntry();
 						}
 						// A value that is already a quoted string is returned without being quoted
 						// again.
-						if (entry12.Type == TermType.Operand && entry12.Text.StartsWith("\"") && entry12.Text.EndsWith("\""))
+						if (argument.Type == TermType.Operand && argument.Text.StartsWith("\"") && argument.Text.EndsWith("\""))
 						{
-							result = entry12;
+							result = argument;
 						}
 						else
 						{
-							result = new Entry(new Term("\"" + TermsConverter.EncodeText(entry12.ToString()) + "\"", TermType.Operand, 0));
+							result = new Entry(new Term("\"" + TermsConverter.EncodeText(argument.ToString()) + "\"", TermType.Operand, 0));
 						}
 						return true;
 					}
@@ -762,10 +761,9 @@ namespace SpecialFunctions
 				if (value.Text == "Clear")
 				{
 					// Each argument is cleared in turn. The call always yields 1.
-					Entry[] items2 = value.Items;
-					foreach (Entry value3 in items2)
+					foreach (Entry item in value.Items)
 					{
-						context.Clear(value3);
+						context.Clear(item);
 					}
 					result = new Entry("1");
 					return true;
