@@ -970,45 +970,45 @@ namespace SpecialFunctions
 
 		private static Entry Range(Entry c0, Entry c1, Entry c2, Store store)
 		{
-			TNumber tNumber = Computation.NumericCalculation(c0, store);
-			TNumber tNumber2 = Computation.NumericCalculation(c1, store);
+			TNumber start = Computation.NumericCalculation(c0, store);
+			TNumber end = Computation.NumericCalculation(c1, store);
 			Entry entry = ((c2 == null) ? null : Computation.Preprocessing(c2, store));
-			double num = tNumber.obj.ToDouble();
-			double num2 = tNumber2.obj.ToDouble();
-			if (double.IsNaN(num) || double.IsNaN(num2))
+			double startValue = start.obj.ToDouble();
+			double endValue = end.obj.ToDouble();
+			if (double.IsNaN(startValue) || double.IsNaN(endValue))
 			{
 				throw new GeneralException(Errors.InputMustBeNumeric);
 			}
 			// The third argument is the second value of the sequence, not the step. The step is
 			// its difference from the start, rounded to 15 digits. Without it, the step is +1 or
 			// -1 toward the end and carries the start's units.
-			TNumber tNumber3 = ((entry != null) ? (SMath.Math.Numeric.Expression.Calculate(entry, store) - tNumber).Round(15.0) : ((TNumber)new TDouble((tNumber < tNumber2) ? 1.0 : (-1.0))
+			TNumber step = ((entry != null) ? (SMath.Math.Numeric.Expression.Calculate(entry, store) - start).Round(15.0) : ((TNumber)new TDouble((start < end) ? 1.0 : (-1.0))
 			{
-				Units = tNumber.obj.Units
+				Units = start.obj.Units
 			}));
 			// The step must point from start toward end. Only equal bounds are accepted regardless
 			// of the step's sign, and then they yield one element.
-			if ((!(0.0 < tNumber3) || !(tNumber < tNumber2)) && (!(0.0 > tNumber3) || !(tNumber > tNumber2)) && !(tNumber == tNumber2))
+			if ((!(0.0 < step) || !(start < end)) && (!(0.0 > step) || !(start > end)) && !(start == end))
 			{
 				throw new GeneralException(Errors.NumberRequired);
 			}
 			// The count is |(end - start) / step| + 1, truncated. For Range(1, 10) the step is 1
 			// and the count is 10. For Range(1, 2, 1.5) the step is 0.5 and the count is 3: 1,
 			// 1.5, 2.
-			int num3 = (int)Math.Abs(((tNumber2 - tNumber) / tNumber3).obj.ToDouble()) + 1;
-			List<Term> list = new List<Term>(num3 * 2 + 3);
-			for (int i = 0; i < num3; i++)
+			int count = (int)Math.Abs(((end - start) / step).obj.ToDouble()) + 1;
+			List<Term> list = new List<Term>(count * 2 + 3);
+			for (int i = 0; i < count; i++)
 			{
-				list.AddRange(tNumber.obj.ToTerms());
-				tNumber += tNumber3;
+				list.AddRange(start.obj.ToTerms());
+				start += step;
 			}
-			// Postfix tail for a column vector: num3 rows, 1 column, and a mat term with num3
+			// Postfix tail for a column vector: count rows, 1 column, and a mat term with count
 			// elements plus the two dimensions.
 			list.AddRange(new Term[3]
 			{
-				new Term(num3.ToString(), TermType.Operand, 0),
+				new Term(count.ToString(), TermType.Operand, 0),
 				new Term("1", TermType.Operand, 0),
-				new Term(Functions.Mat, TermType.Function, num3 + 2)
+				new Term(Functions.Mat, TermType.Function, count + 2)
 			});
 			return Entry.Create(list);
 		}
@@ -1050,8 +1050,8 @@ namespace SpecialFunctions
 		{
 			Entry item = value.Items[0];
 			Entry entry = value.Items[1];
-			Entry item2 = value.Items[2];
-			Entry item3 = value.Items[3];
+			Entry lowerBound = value.Items[2];
+			Entry upperBound = value.Items[3];
 			// The second argument must be a single plain variable name, not text, a number or an
 			// empty placeholder.
 			if (entry.Type != TermType.Operand)
@@ -1067,56 +1067,56 @@ namespace SpecialFunctions
 				throw new EmptyPlaceholderException(TermType.Operand);
 			}
 			Term[] array = entry.ToTermsList().ToArray();
-			TNumber tNumber = Computation.NumericCalculation(item2, context);
-			TNumber tNumber2 = Computation.NumericCalculation(item3, context);
+			TNumber lowerNumber = Computation.NumericCalculation(lowerBound, context);
+			TNumber upperNumber = Computation.NumericCalculation(upperBound, context);
 			if (array.Length > 1)
 			{
 				throw new GeneralException(Errors.NumberRequired);
 			}
-			double num = tNumber.obj.ToDouble();
-			double num2 = tNumber2.obj.ToDouble();
+			double lower = lowerNumber.obj.ToDouble();
+			double upper = upperNumber.obj.ToDouble();
 			// Both bounds must be whole numbers. Reversed bounds are swapped, so a range of 5..2
 			// runs over 2..5.
-			if (num2 != (int)num2 || num != (int)num)
+			if (upper != (int)upper || lower != (int)lower)
 			{
 				throw new GeneralException(Errors.VariableRequired);
 			}
-			if (num2 < num)
+			if (upper < lower)
 			{
-				double num3 = num;
-				num = num2;
-				num2 = num3;
+				double swap = lower;
+				lower = upper;
+				upper = swap;
 			}
 			// The count is inclusive. For bounds 1 and 4 it is 4 iterations.
-			int num4 = (int)num2 - (int)num + 1;
+			int count = (int)upper - (int)lower + 1;
 			int index = context.AppendDefinition(array[0].Text, new Term[0], null);
 			List<Term> list = new List<Term>();
-			TNumber tNumber3 = null;
+			TNumber total = null;
 			bool flag = true;
 			try
 			{
-				int num5 = 0;
-				int num6 = (int)num;
-				while (num5 < num4)
+				int iteration = 0;
+				int counter = (int)lower;
+				while (iteration < count)
 				{
-					context.UpdateAt(index, new Entry(num6.ToString()));
-					Entry value2 = Computation.Preprocessing(item, context);
+					context.UpdateAt(index, new Entry(counter.ToString()));
+					Entry term = Computation.Preprocessing(item, context);
 					if (flag)
 					{
 						try
 						{
-							TNumber tNumber4 = SMath.Math.Numeric.Expression.Calculate(value2, context, Approximations.EmptyOptions);
-							if (num5 == 0)
+							TNumber number = SMath.Math.Numeric.Expression.Calculate(term, context, Approximations.EmptyOptions);
+							if (iteration == 0)
 							{
-								tNumber3 = tNumber4;
+								total = number;
 							}
 							else if (funcOperator.Text == "+")
 							{
-								tNumber3 += tNumber4;
+								total += number;
 							}
 							else if (funcOperator.Text == "*")
 							{
-								tNumber3 *= tNumber4;
+								total *= number;
 							}
 						}
 						catch (Exception ex)
@@ -1132,27 +1132,27 @@ namespace SpecialFunctions
 							flag = false;
 							// When numeric folding first fails, the total so far becomes the left
 							// operand of the symbolic chain. If it failed on the very first value,
-							// tNumber3 is still null and the chain starts with value2 alone.
-							if (tNumber3 != null)
+							// total is still null and the chain starts with term alone.
+							if (total != null)
 							{
-								list.AddRange(tNumber3.obj.ToTerms());
+								list.AddRange(total.obj.ToTerms());
 							}
 						}
 					}
 					if (!flag)
 					{
-						list.AddRange(value2.ToTermsList());
-						if (num5 > 0)
+						list.AddRange(term.ToTermsList());
+						if (iteration > 0)
 						{
 							// Terms are built in postfix order, so the operator follows its second
-							// operand. The first value (num5 == 0) has no left operand and so gets
+							// operand. The first value (iteration == 0) has no left operand and so gets
 							// no operator.
 							list.Add(funcOperator);
 						}
 					}
 					WorkingThread.Verify(checkAbort: true);
-					num5++;
-					num6++;
+					iteration++;
+					counter++;
 				}
 			}
 			catch
@@ -1172,7 +1172,7 @@ namespace SpecialFunctions
 			toReturn = true;
 			if (flag)
 			{
-				return Entry.Create(tNumber3.obj.ToTerms());
+				return Entry.Create(total.obj.ToTerms());
 			}
 			return Entry.Create(list);
 		}
