@@ -210,7 +210,7 @@ namespace SpecialFunctions
 				// The two extra slots hold the row count and the column count 1 that MMatrix expects
 				// after the elements.
 				prototypes[numberOfEq] = numberOfEq;
-				prototypes[numberOfEq + 1] = (MItem)1.0;
+				prototypes[numberOfEq + 1] = 1.0;
 				MMatrix matrix = new MMatrix(false, false, numberOfEq, numberOfEq);
 				for (int i = numberOfEq - 1; i >= 0; i--) // collect expressions
 				{
@@ -328,8 +328,8 @@ namespace SpecialFunctions
 				throw new GeneralException(Errors.LimitsOfIntAreNotValid);
 			}
 
-			BaseEntry a_limit;// step
-			BaseEntry b_limit;// initial point
+			BaseEntry step;
+			BaseEntry initialPoint;
 			Boolean minus=false;
 			// Limits are swapped so the step is positive, and the sign is restored at the end
 			// through minus.
@@ -343,15 +343,15 @@ namespace SpecialFunctions
 
 			// define step
 			int integralAccuracy = sessionProfile.IntegralAccuracy;
-			a_limit = be_topLimit.Sub(be_bottomLimit).Div((BaseEntry)new TDouble(integralAccuracy));
+			step = be_topLimit.Sub(be_bottomLimit).Div(new TDouble(integralAccuracy));
 
 			//compute initial point
-			b_limit = be_bottomLimit.Sub(a_limit.Div((BaseEntry)new TDouble(2)));
+			initialPoint = be_bottomLimit.Sub(step.Div(new TDouble(2)));
 
 			if (be_bottomLimit.HasUnits || be_topLimit.HasUnits)
-				return (TNumber)NumericIntegration_TNumber(expression, variable, store, minus, integralAccuracy, be_bottomLimit, be_topLimit, a_limit, b_limit);
+				return (TNumber)NumericIntegration_TNumber(expression, variable, store, minus, integralAccuracy, be_bottomLimit, be_topLimit, step, initialPoint);
 
-			return (TNumber)NumericIntegration_Double(expression, variable, store, minus, integralAccuracy, be_bottomLimit.ToDouble(), be_topLimit.ToDouble(), a_limit.ToDouble(), b_limit.ToDouble());
+			return NumericIntegration_Double(expression, variable, store, minus, integralAccuracy, be_bottomLimit.ToDouble(), be_topLimit.ToDouble(), step.ToDouble(), initialPoint.ToDouble());
 		}
 
 		private static TNumber NumericIntegration_Double(Term[] expression, Term[] variable, Store store, Boolean minus, int n, double a, double b, double h, double t)
@@ -377,13 +377,13 @@ namespace SpecialFunctions
 				sumX = new TDouble(0.0),
 				sumY = new TDouble(0.0);
 			for (int i = 1; i < n; i++)
-				sumX = sumX.Com(PrimitiveToFunction(expression, variable[0], a.Com(h.Mul((BaseEntry)new TDouble(i))), store));
+				sumX = sumX.Com(PrimitiveToFunction(expression, variable[0], a.Com(h.Mul(new TDouble(i))), store));
 			for (int i = 1; i <= n; i++)
-				sumY = sumY.Com(PrimitiveToFunction(expression, variable[0], t.Com(h.Mul((BaseEntry)new TDouble(i))), store));
+				sumY = sumY.Com(PrimitiveToFunction(expression, variable[0], t.Com(h.Mul(new TDouble(i))), store));
 			
-			var res=h.Div((BaseEntry)new TDouble(3.0)).Mul(PrimitiveToFunction(expression, variable[0], a, store).Com(PrimitiveToFunction(expression, variable[0], b, store)).Div((BaseEntry)new TDouble(2)).Com(sumX).Com (((BaseEntry)new TDouble(2)).Mul(sumY)));
+			var res=h.Div(new TDouble(3.0)).Mul(PrimitiveToFunction(expression, variable[0], a, store).Com(PrimitiveToFunction(expression, variable[0], b, store)).Div(new TDouble(2)).Com(sumX).Com(new TDouble(2).Mul(sumY)));
 			if (minus)
-				return res.Mul((BaseEntry)new TDouble(-1));
+				return res.Mul(new TDouble(-1));
 			return res;
 		}
 
@@ -520,7 +520,7 @@ namespace SpecialFunctions
 			{
 				result[index, 0] = (TNumber)roots[index];
 			}
-			return (TNumber)(BaseEntry)new TMatrix(result);
+			return (TNumber)new TMatrix(result);
 		}
 
 		#endregion
@@ -549,7 +549,7 @@ namespace SpecialFunctions
 			for ( ; tnx.Re() < 12.0; tnx += (TNumber)1.0)
 				sum -= tnx.Ln();
 
-			return (TNumber)((BaseEntry)(new TDouble(Math.E))).Pow(sum.obj);
+			return (TNumber)new TDouble(Math.E).Pow(sum.obj);
 		}
 
 		#endregion
